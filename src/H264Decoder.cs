@@ -35,8 +35,8 @@ sealed class H264Decoder : IDisposable
             input.Set(MediaTypeAttributeKeys.FrameSize, ((ulong)width << 32) | (uint)height).CheckError();
             transform.SetInputType(0, input, 0);
             SelectOutput();
-            transform.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
-            transform.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+            transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, UIntPtr.Zero);
+            transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, UIntPtr.Zero);
         }
         catch { Dispose(); throw; }
     }
@@ -158,7 +158,7 @@ sealed class H264Decoder : IDisposable
 
     public void Dispose()
     {
-        try { transform?.ProcessMessage(TMessageType.NotifyEndOfStream, UIntPtr.Zero); }
+        try { transform?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, UIntPtr.Zero); }
         catch
         {
             // WHY: a failed end-of-stream notice during shutdown is non-fatal;

@@ -68,9 +68,9 @@ static class SyntheticTest
         {
             encoder = encoder.Name, hardware = encoder.Hardware, width = 1280, height = 720,
             sourceFrames = 120, encodedFrames = frames.Count,
-            keyFrames = frames.Count(f => f.KeyFrame), keyP95Ms = conversion[60],
-            keyP99Ms = conversion[114], keyEndToEndP95Ms = endToEnd[60],
-            keyEndToEndP99Ms = endToEnd[114],
+            keyFrames = frames.Count(f => f.KeyFrame), keyP95Ms = conversion[113],
+            keyP99Ms = conversion[118], keyEndToEndP95Ms = endToEnd[113],
+            keyEndToEndP99Ms = endToEnd[118],
             encodedBytes = frames.Sum(f => (long)f.Data.Length), uncompressedJpegBytes = uncompressed,
             elapsedSeconds = sw.Elapsed.TotalSeconds,
             firstNal = Convert.ToHexString(frames[0].Data.AsSpan(0, Math.Min(frames[0].Data.Length, 64)))
