@@ -47,6 +47,7 @@ abstract class StandInTransform : IMFTransform, ICodecControl
     /// <summary>Whether ProcessOutput returns samples of its own instead of filling the caller's.</summary>
     protected abstract bool OwnSamples { get; }
 
+    /// <summary>After ShutdownObject the codec API answers MF_E_SHUTDOWN.</summary>
     internal void Shutdown() => shutdown = true;
 
     /// <summary>Takes a codec API value; the encoder adds its key frame request.</summary>
