@@ -106,21 +106,25 @@ public class CodecTests
     }
 
     [Fact]
-    public void ForceKeyFrameGivesAnIdrThatDecodesAlone()
+    public void PredictedFramesKeepUnchangedBlocksAndForceKeyFrameGivesAnIdrThatDecodesAlone()
     {
+        static byte[] Corners(byte[] bgra) => [bgra[0], bgra[1], bgra[2], bgra[127 * 4], bgra[127 * 4 + 1], bgra[127 * 4 + 2]];
         using var encoder = new H264Encoder(128, 64, 1_000_000, false);
         var first = Picture(128, 64, Color.Black, Color.White, out var a);
-        var second = Picture(128, 64, Color.White, Color.Black, out var b);
+        var second = Picture(128, 64, Color.Black, Color.Black, out var b);
         a.Dispose(); b.Dispose();
-        Assert.True(encoder.Encode(first)[0].KeyFrame);
-        Assert.False(encoder.Encode(second)[0].KeyFrame);
+        using var decoder = new H264Decoder(128, 64);
+        var key = encoder.Encode(first)[0];
+        Assert.True(key.KeyFrame);
+        decoder.Decode(key.Data, key.Timestamp);
+        var predicted = encoder.Encode(second)[0];
+        Assert.False(predicted.KeyFrame);
+        Assert.Equal([0, 0, 0, 0, 0, 0], Corners(decoder.Decode(predicted.Data, predicted.Timestamp)!));
         encoder.ForceKeyFrame();
         var recovery = encoder.Encode(first)[0];
         Assert.True(recovery.KeyFrame);
-        using var decoder = new H264Decoder(128, 64);
-        var bgra = decoder.Decode(recovery.Data, recovery.Timestamp);
-        Assert.NotNull(bgra);
-        Assert.Equal([0, 0, 0, 255, 255, 255], [bgra[0], bgra[1], bgra[2], bgra[127 * 4], bgra[127 * 4 + 1], bgra[127 * 4 + 2]]);
+        using var fresh = new H264Decoder(128, 64);
+        Assert.Equal([0, 0, 0, 255, 255, 255], Corners(fresh.Decode(recovery.Data, recovery.Timestamp)!));
     }
 
     [Fact]
