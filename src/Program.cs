@@ -57,14 +57,17 @@ static class Program
         if (args.Contains("--probe"))
         {
             MediaFactory.MFStartup(false).CheckError();
-            // HARDWARE | SORTANDFILTER, then SYNCMFT | SORTANDFILTER
-            foreach (var flags in new uint[] { 0x44, 0x41 })
-            using (var activates = MediaFactory.MFTEnumEx(TransformCategoryGuids.VideoEncoder, flags, null, new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264 }))
+            try
             {
-                foreach (var a in activates) { Console.WriteLine((flags == 0x44 ? "Hardware: " : "System: ") + a.GetString(TransformAttributeKeys.MftFriendlyNameAttribute)); a.Dispose(); }
+                // HARDWARE | SORTANDFILTER, then SYNCMFT | SORTANDFILTER
+                foreach (var flags in new uint[] { 0x44, 0x41 })
+                using (var activates = MediaFactory.MFTEnumEx(TransformCategoryGuids.VideoEncoder, flags, null, new RegisterTypeInfo { GuidMajorType = MediaTypeGuids.Video, GuidSubtype = VideoFormatGuids.H264 }))
+                {
+                    foreach (var a in activates) { Console.WriteLine((flags == 0x44 ? "Hardware: " : "System: ") + a.GetString(TransformAttributeKeys.MftFriendlyNameAttribute)); a.Dispose(); }
+                }
+                return 0;
             }
-            MediaFactory.MFShutdown();
-            return 0;
+            finally { MediaFactory.MFShutdown(); }
         }
         // No recognised mode exits with 0 without capturing anything.
         Console.Error.WriteLine("Video engine prototype; no capture started.");
