@@ -24,10 +24,8 @@ sealed class H264Bitstream
                 if (length != 0)
                 {
                     starts.Add((i, i + length));
-                    // WHY: advance by the inspected Annex B start-code width.
-                    // WHY: scanning the payload byte-by-byte lets a three-byte `00 00 01`
-                    // WHY: NAL header immediately after a four-byte `00 00 00 01` start
-                    // WHY: code be mistaken for a second start and dropped.
+                    // Skip the whole start code: scanning on byte by byte would take the `00 00 01`
+                    // that ends a four-byte `00 00 00 01` code for a second start.
                     i += length - 1;
                     if (starts.Count > 1024) throw new IOException("Too many H.264 units");
                 }
@@ -63,16 +61,15 @@ sealed class H264Bitstream
     public (byte[] Data, bool KeyFrame) Normalize(byte[] data)
     {
         var units = Units(data);
-        // WHY: a SPS+PPS preceding an IDR keeps the cache current at every
-        // WHY: keyframe.
+        // An SPS and PPS sent with an IDR keep the cache current at every keyframe.
         foreach (var unit in units)
-            // WHY: only SPS (type 7) / PPS (type 8) belong in the keyframe
-            // cache; other units such as SEI are part of the access unit.
+            // Only SPS (type 7) and PPS (type 8) belong in the keyframe cache; other units such as
+            // SEI are part of the access unit.
             if (unit.Type is 7 or 8)
                 CacheHeader(unit.Data);
         var key = units.Any(u => u.Type == 5);
-        // WHY: an IDR lacking either parameter set gets the cached ones
-        // WHY: prepended so it can be decoded on its own.
+        // An IDR lacking either parameter set gets the cached ones prepended so it can be
+        // decoded on its own.
         if (key && (!units.Any(u => u.Type == 7) || !units.Any(u => u.Type == 8)))
         {
             if (sps == null || pps == null) throw new IOException("H.264 recovery headers missing");

@@ -161,8 +161,8 @@ sealed class H264Decoder : IDisposable
         try { transform?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, UIntPtr.Zero); }
         catch
         {
-            // WHY: a failed end-of-stream notice during shutdown is non-fatal;
-            // the transform is being torn down anyway.
+            // A failed end-of-stream notice during shutdown is non-fatal; the transform is being
+            // torn down anyway.
         }
 
         transform?.Dispose();
