@@ -28,15 +28,15 @@ static class Pixels
                         {
                             byte* px = row + yy * data.Stride + (x + xx) * 4;
                             result[(y + yy) * width + x + xx] = (byte)(((66 * px[2] + 129 * px[1] + 25 * px[0] + 128) >> 8) + 16);
-                            b += px[2]; g += px[1]; r += px[0];
+                            r += px[2]; g += px[1]; b += px[0];
                         }
                     // Adding 2 rounds the four-pixel average to nearest instead of down.
                     b = (b + 2) / 4; g = (g + 2) / 4; r = (r + 2) / 4;
                     // Chroma rows follow the luma plane, one per two source rows, with U then V
                     // interleaved at even x.
                     int uv = width * height + (y / 2) * width + x;
-                    result[uv] = (byte)(((-38 * b - 74 * g + 112 * r + 128) >> 8) + 128);
-                    result[uv + 1] = (byte)(((112 * b - 94 * g - 18 * r + 128) >> 8) + 128);
+                    result[uv] = (byte)(((-38 * r - 74 * g + 112 * b + 128) >> 8) + 128);
+                    result[uv + 1] = (byte)(((112 * r - 94 * g - 18 * b + 128) >> 8) + 128);
                 }
             }
         }
