@@ -28,7 +28,7 @@ sealed class CodecControl : IDisposable
     /// </summary>
     public bool KeyFrame() => SetValue(ForceKeyFrame, 1u) >= 0;
 
-    public void Set(string key, uint value) => Marshal.ThrowExceptionForHR(SetValue(key, value));
+    void Set(string key, uint value) => Marshal.ThrowExceptionForHR(SetValue(key, value));
 
     int SetValue(string key, uint value)
     {

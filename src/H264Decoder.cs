@@ -24,9 +24,9 @@ sealed class H264Decoder : IDisposable
         transform = activation.ActivateObject<IMFTransform>();
         try
         {
-            const string unlock = "9c27891a-ed7a-40e1-88e8-b22727a024ee";
-            using (var attributes = transform.Attributes) attributes.Set(new Guid(unlock), 1u).CheckError();
-            using (var control = new CodecControl(transform)) control.Set(unlock, 1u);
+            const string lowLatency = "9c27891a-ed7a-40e1-88e8-b22727a024ee";
+            using (var attributes = transform.Attributes) attributes.Set(new Guid(lowLatency), 1u).CheckError();
+            using (var control = new CodecControl(transform)) control.LowLatency();
             using var input = MediaFactory.MFCreateMediaType();
             input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
             input.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264).CheckError();
@@ -59,8 +59,7 @@ sealed class H264Decoder : IDisposable
     /// </summary>
     public byte[]? Decode(byte[] encoded, long timestamp)
     {
-        var byteCount = encoded.Length;
-        if (byteCount is < 4 or > 1_500_000) throw new IOException("Invalid access unit");
+        if (encoded.Length is < 4 or > 1_500_000) throw new IOException("Invalid access unit");
         using var sample = MediaFactory.MFCreateSample();
         using var buffer = MediaFactory.MFCreateMemoryBuffer(encoded.Length);
         buffer.Lock(out IntPtr ptr, out _, out _);
@@ -80,8 +79,8 @@ sealed class H264Decoder : IDisposable
             // When the decoder does not allocate samples, the caller supplies one at least a full
             // NV12 frame in size: 1280x720 needs 1,382,400 bytes.
             using var supplied = (info.Flags & ProvidesSamples) == 0 ? MediaFactory.MFCreateSample() : null;
-            using var returned = supplied != null ? MediaFactory.MFCreateMemoryBuffer(Math.Max(info.Size, width * height * 3 / 2)) : null;
-            supplied?.AddBuffer(returned!);
+            using var suppliedBuffer = supplied != null ? MediaFactory.MFCreateMemoryBuffer(Math.Max(info.Size, width * height * 3 / 2)) : null;
+            supplied?.AddBuffer(suppliedBuffer!);
             var output = new OutputDataBuffer { StreamID = 0, Sample = supplied! };
             try
             {
@@ -106,20 +105,8 @@ sealed class H264Decoder : IDisposable
                 // 3,133,440.
                 if (stride < rawWidth || stride > 8192 || image.CurrentLength != stride * rawHeight * 3 / 2) throw new IOException("Unsupported decoder stride");
                 var rawBytes = new byte[image.CurrentLength];
-                // WHY: Unlock must run only when Lock succeeded; a failed Lock
-                // leaves the buffer unlocked.
-                var lockedImage = false;
-                try
-                {
-                    image.Lock(out ptr, out _, out _);
-                    lockedImage = true;
-                    Marshal.Copy(ptr, rawBytes, 0, rawBytes.Length);
-                }
-                finally
-                {
-                    if (lockedImage)
-                        image.Unlock();
-                }
+                image.Lock(out ptr, out _, out _);
+                try { Marshal.Copy(ptr, rawBytes, 0, rawBytes.Length); } finally { image.Unlock(); }
                 result = ToBgra(rawBytes, width, height, stride, rawHeight);
             }
             finally
