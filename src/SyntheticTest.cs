@@ -39,7 +39,7 @@ static class SyntheticTest
             graphics.DrawString("Connect · synthetic desktop video test", font, Brushes.White, 24, 30);
             for (int t = 0; t < 8; t++) graphics.DrawString("Readable text, 0123456789 / no customer screen", font, Brushes.DarkSlateGray, 24, 120 + t * 65);
             graphics.FillRectangle(Brushes.DodgerBlue, 30 + i * 7 % 1130, 600, 120, 60);
-            using (var png = new MemoryStream()) { image.Save(png, ImageFormat.Jpeg); uncompressed += png.Length; }
+            using (var jpeg = new MemoryStream()) { image.Save(jpeg, ImageFormat.Jpeg); uncompressed += jpeg.Length; }
             // Requested before frame 61 is submitted, so the recovery keyframe should carry
             // timestamp 20,333,333.
             if (i == 61) encoder.ForceKeyFrame();
@@ -55,7 +55,7 @@ static class SyntheticTest
         var drain = Stopwatch.StartNew();
         // Up to two seconds for late output; anything short of 120 frames counts as loss.
         while (frames.Count < 120 && drain.ElapsedMilliseconds < 2000) { Enqueue(encoder.Poll()); Thread.Sleep(1); }
-        if (frames.Count != 120) throw new IOException($"Frame loss: {frames.Count}/{120}");
+        if (frames.Count != 120) throw new IOException($"Frame loss: {frames.Count}/120");
         // The check window covers only frame 61 (20,333,333); frame 63 starts at 21,000,000.
         if (!frames[0].KeyFrame || !frames.Any(f => f.KeyFrame && f.Timestamp >= 20_333_333 && f.Timestamp < 21_000_000))
             throw new IOException("Recovery keyframe missing");
