@@ -1,5 +1,3 @@
-using System.Drawing.Imaging;
-using System.Text.Json;
 using Vortice.MediaFoundation;
 namespace Connect.VideoHost;
 
