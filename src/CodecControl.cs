@@ -8,7 +8,8 @@ namespace Connect.VideoHost;
 /// </summary>
 sealed class CodecControl : IDisposable
 {
-    const string LowLatencyMode = "9c27891a-ed7a-40e1-88e8-b22727a024ee", ForceKeyFrame = "398c1b98-8353-475a-9ef2-8f265d260345";
+    public const string LowLatencyMode = "9c27891a-ed7a-40e1-88e8-b22727a024ee";
+    const string ForceKeyFrame = "398c1b98-8353-475a-9ef2-8f265d260345";
 
     readonly ICodecControl control;
     readonly bool wrapped;
@@ -21,14 +22,12 @@ sealed class CodecControl : IDisposable
         control = transform as ICodecControl ?? (ICodecControl)Marshal.GetObjectForIUnknown(transform.NativePointer);
     }
 
-    public void LowLatency() => Set(LowLatencyMode, 1u);
+    public void LowLatency() => Marshal.ThrowExceptionForHR(SetValue(LowLatencyMode, 1u));
 
     /// <summary>
     /// Asks for the next frame to be a keyframe; false when the encoder refuses.
     /// </summary>
     public bool KeyFrame() => SetValue(ForceKeyFrame, 1u) >= 0;
-
-    void Set(string key, uint value) => Marshal.ThrowExceptionForHR(SetValue(key, value));
 
     int SetValue(string key, uint value)
     {

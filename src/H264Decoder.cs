@@ -24,8 +24,7 @@ sealed class H264Decoder : IDisposable
         transform = activation.ActivateObject<IMFTransform>();
         try
         {
-            const string lowLatency = "9c27891a-ed7a-40e1-88e8-b22727a024ee";
-            using (var attributes = transform.Attributes) attributes.Set(new Guid(lowLatency), 1u).CheckError();
+            using (var attributes = transform.Attributes) attributes.Set(new Guid(CodecControl.LowLatencyMode), 1u).CheckError();
             using (var control = new CodecControl(transform)) control.LowLatency();
             using var input = MediaFactory.MFCreateMediaType();
             input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
